@@ -600,7 +600,7 @@ public class Coordinator : IKeyboardEventDelegate, IAsyncDisposable
             // Sent on the generation carried in the result, so a reply for a connection that is
             // gone can be refused by the transport.
             var published = messageBroker.TrySendMessage(message, result.ConnectionGeneration);
-            if (published != MessagePublishResult.Published)
+            if (published != MessagePublishResult.Success)
             {
                 logger.Error($"Failed to acknowledge audio stop: transport returned {published}");
             }
@@ -799,9 +799,9 @@ public class Coordinator : IKeyboardEventDelegate, IAsyncDisposable
         Context context;
         if (replacesCapturedSelection)
         {
-            // A selection replace needs the full field context to compare targets. The browser URL
-            // probe is skipped to keep this step short.
-            context = await contextGatherer.GetContext(includeBrowserUrlProbe: false);
+            // A selection replace needs the full field context to compare targets. Editor texts are
+            // skipped to keep this step short.
+            context = await contextGatherer.GetContext(axTexts: false);
         }
         else
         {

@@ -49,7 +49,7 @@ public class MessageBroker : IAsyncDisposable, IDisposable {
         MessagePublishResult result = TrySendMessage(message);
         // A disconnected transport is treated as a silent drop. Every other non-success result
         // throws.
-        if (result != MessagePublishResult.Succeeded && result != MessagePublishResult.Disconnected) {
+        if (result != MessagePublishResult.Success && result != MessagePublishResult.Disconnected) {
             throw new BrokerException($"Failed to send message: transport returned {result}");
         }
     }

@@ -35,6 +35,7 @@ class Program
         try
         {
             await coordinator.Initialize();
+            if (args.Contains("--dev")) coordinator.SetupDev();
             Console.WriteLine("Bridge started successfully.");
             // Marker line the parent process reads as the startup signal.
             Console.WriteLine("<||READY||>");

@@ -917,10 +917,10 @@ internal sealed class WindowsNativeAudioSession : IWindowsAudioRecorderDelegate,
         MessagePublishResult result)
     {
         // Every failure other than Backpressured, including Disconnected, maps to
-        // DeliveryUnavailable. Only the first failure per recorder is kept.
+        // TransportDisconnected. Only the first failure per recorder is kept.
         var reason = result == MessagePublishResult.Backpressured
-            ? NativeAudioStopReason.DeliveryBackpressured
-            : NativeAudioStopReason.DeliveryUnavailable;
+            ? NativeAudioStopReason.DeliveryBackpressure
+            : NativeAudioStopReason.TransportDisconnected;
         var shouldLog = false;
         lock (stateLock)
         {

@@ -9,7 +9,11 @@ internal enum WindowsAudioCaptureState
     Stopped,
     Starting,
     Capturing,
-    Stopping
+    Stopping,
+    /// <summary>
+    /// Stopped cleanly with the endpoint still open, so it can be started again warm.
+    /// </summary>
+    Parked
 }
 
 /// <summary>

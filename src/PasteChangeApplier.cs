@@ -21,7 +21,7 @@ public class PasteChangeApplier : IChangeApplier
     private const uint KEYEVENTF_KEYUP = 0x0002;
 
     // Extra info attached to every simulated key event
-    private const nuint INJECTED_INPUT_MARKER = 0x41515541;
+    internal const nuint INJECTED_INPUT_MARKER = 0x41515541;
     
     // Import the Windows keyboard event function
     [DllImport("user32.dll")]
@@ -853,7 +853,7 @@ public class PasteChangeApplier : IChangeApplier
         @"commit[\p{L}\p{N}_ -]*\.[\p{L}\p{N}_-]+",
         RegexOptions.Compiled);
 
-    private bool IsVSCodeLikeApp(string bundleId, string appName)
+    internal static bool IsVSCodeLikeApp(string bundleId, string appName)
     {
         if (!string.IsNullOrEmpty(bundleId))
         {

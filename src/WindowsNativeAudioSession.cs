@@ -202,7 +202,7 @@ internal sealed class WindowsNativeAudioSession : IWindowsAudioRecorderDelegate,
         var recorder = recorderFactory();
         try
         {
-            await recorder.StartRecordingAsync(deviceId, this, releaseOnSilence: true);
+            await recorder.StartRecordingAsync(deviceId, this, isWarmUp: true);
             logger.Info($"Native audio warm-up completed in {stopwatch.ElapsedMilliseconds} ms (device: {deviceLabel})");
         }
         catch (Exception e)

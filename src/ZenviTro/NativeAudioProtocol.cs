@@ -41,6 +41,20 @@ public record AudioDeviceChangedPayload(
     [property: JsonPropertyName("deviceId")] string DeviceId,
     [property: JsonPropertyName("captureId"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? CaptureId = null);
 
+public record AudioDeviceConfirmedPayload(
+    [property: JsonPropertyName("deviceId")] string DeviceId,
+    [property: JsonPropertyName("deviceName")] string DeviceName,
+    [property: JsonPropertyName("captureId"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? CaptureId = null);
+
+/// <summary>
+/// Reply to stop_audio_recording, echoing the request's id. Reason is left out when the stop
+/// result carries none.
+/// </summary>
+public record AudioRecordingStoppedPayload(
+    [property: JsonPropertyName("status")] NativeAudioStopStatus Status,
+    [property: JsonPropertyName("captureId"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? CaptureId,
+    [property: JsonPropertyName("reason"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] NativeAudioStopReason? Reason);
+
 /// <summary>
 /// The device key is written as "uid", while the other messages carry it as "deviceId".
 /// </summary>

@@ -647,7 +647,9 @@ public class AutomationService : IAutomationService, IDisposable
         catch (Exception ex) when (
             ex is System.ComponentModel.Win32Exception
             || ex is InvalidOperationException
-            || ex is NotSupportedException)
+            || ex is NotSupportedException
+            // A system without the AUMID API (Wine) has no AUMID to give.
+            || ex is EntryPointNotFoundException)
         {
             return null;
         }

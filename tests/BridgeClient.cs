@@ -27,6 +27,17 @@ public sealed class BridgeClient : IAsyncDisposable
         receiving = Task.Run(ReceiveAsync);
     }
 
+    /// <summary>
+    /// The four shortcut lists that BridgeConfig requires, all empty.
+    /// </summary>
+    public static readonly object EmptyConfig = new
+    {
+        shortcuts = Array.Empty<string>(),
+        lockShortcuts = Array.Empty<string>(),
+        cancelShortcuts = Array.Empty<string>(),
+        pasteLastShortcuts = Array.Empty<string>()
+    };
+
     public static async Task<BridgeClient> StartAsync(bool bootstrap = true, object? config = null)
     {
         var pipeName = $"bridge-test-{Environment.ProcessId}-{Interlocked.Increment(ref nextPipe)}";
@@ -39,7 +50,7 @@ public sealed class BridgeClient : IAsyncDisposable
         var client = new BridgeClient(coordinator, pipe);
         if (bootstrap)
         {
-            await client.SendAsync(new { type = "bootstrap", payload = new { sessionId = "test", config = config ?? new { } } });
+            await client.SendAsync(new { type = "bootstrap", payload = new { sessionId = "test", config = config ?? EmptyConfig } });
             await client.ReceiveAsync("bootstrap_ack");
         }
         return client;

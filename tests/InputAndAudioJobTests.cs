@@ -24,9 +24,14 @@ public class InputAndAudioJobTests
     /// The shortcuts the hotkey job names: hold Right Ctrl to talk, add Space to lock, Escape to
     /// cancel, Ctrl+Shift+ArrowRight to paste the last transcript.
     /// </summary>
-    private static readonly object HotkeyConfig = new
+    private static readonly object HotkeyConfig = Config("ControlRight");
+
+    /// <summary>
+    /// A config must carry all four shortcut lists, or the bootstrap does not decode.
+    /// </summary>
+    private static object Config(string pushToTalk) => new
     {
-        shortcuts = new[] { "ControlRight" },
+        shortcuts = new[] { pushToTalk },
         lockShortcuts = new[] { "ControlRight+Space" },
         cancelShortcuts = new[] { "Escape" },
         pasteLastShortcuts = new[] { "Control+Shift+ArrowRight" },
@@ -35,7 +40,7 @@ public class InputAndAudioJobTests
     [Fact]
     public async Task RecordingStreamsTheMicrophoneInChunksAndStopReportsFlushed()
     {
-        await using var bridge = await BridgeClient.StartAsync();
+        await using var bridge = await BridgeClient.StartAsync(config: HotkeyConfig);
 
         await bridge.SendAsync(new { type = "start_audio_recording", payload = new { captureId = "c1" } });
 
@@ -67,7 +72,7 @@ public class InputAndAudioJobTests
     [Fact]
     public async Task NativeAudioDevicesListTheDefaultEntryBesideTheDevice()
     {
-        await using var bridge = await BridgeClient.StartAsync();
+        await using var bridge = await BridgeClient.StartAsync(config: HotkeyConfig);
 
         await bridge.SendAsync(new { type = "get_native_audio_devices", id = "d1" });
 
@@ -89,7 +94,7 @@ public class InputAndAudioJobTests
     [InlineData("Mouse4", XButton1)]
     public async Task HoldingThePushToTalkKeyStartsAndReleasingItStops(string shortcut, ushort key)
     {
-        await using var bridge = await BridgeClient.StartAsync(config: new { shortcuts = new[] { shortcut } });
+        await using var bridge = await BridgeClient.StartAsync(config: Config(shortcut));
         using var input = new UserInput();
 
         input.Down(key);
@@ -149,7 +154,7 @@ public class InputAndAudioJobTests
     [Fact]
     public async Task AnUnknownShortcutNameGivesOneError()
     {
-        await using var bridge = await BridgeClient.StartAsync(config: new { shortcuts = new[] { "KeyQQ" } });
+        await using var bridge = await BridgeClient.StartAsync(config: Config("KeyQQ"));
 
         var error = await bridge.ReceiveAsync("error");
 
@@ -214,7 +219,7 @@ public class InputAndAudioJobTests
     [Fact]
     public async Task SpotlightClickMonitorReportsTheFirstPrimaryClickOnly()
     {
-        await using var bridge = await BridgeClient.StartAsync();
+        await using var bridge = await BridgeClient.StartAsync(config: HotkeyConfig);
         using var input = new UserInput();
         await SendSettledAsync(bridge, new { type = "post_onboarding_spotlight_click_monitor_start" });
 
@@ -225,25 +230,63 @@ public class InputAndAudioJobTests
         Assert.Null(await bridge.TryReceiveAsync("post_onboarding_spotlight_clicked", 1000));
     }
 
+    /// <summary>
+    /// Under Wine a new app's window takes the focus before it comes to the front, so its arrival
+    /// may be missed; the report checked is that of switching between two apps already open.
+    /// </summary>
     [Fact]
     public async Task AnotherAppComingToTheFrontIsReported()
     {
-        await using var bridge = await BridgeClient.StartAsync();
-        using var notepad = Process.Start("notepad.exe");
+        await using var bridge = await BridgeClient.StartAsync(config: HotkeyConfig);
+        var apps = new List<Process>();
         try
         {
+            for (var count = 0; count < 2; count++)
+            {
+                apps.Add(Process.Start("notepad.exe")!);
+                await BringToFrontAsync(apps[^1]);
+            }
+            await Task.Delay(1000, TestContext.Current.CancellationToken);
+            while (await bridge.TryReceiveAsync("front_app_changed", 0) is not null) { }
+
+            // One of the two switches changes the app last reported, whichever that was.
+            await BringToFrontAsync(apps[0]);
+            await BringToFrontAsync(apps[1]);
+
             JsonElement app;
             do
             {
-                app = (await bridge.ReceiveAsync("front_app_changed", 30_000)).GetProperty("payload");
+                app = (await bridge.ReceiveAsync("front_app_changed")).GetProperty("payload");
             }
-            while (app.GetProperty("pid").GetInt32() != notepad.Id);
-
+            while (app.GetProperty("pid").GetInt32() != apps[1].Id);
             Assert.Equal("notepad", app.GetProperty("bundleId").GetString(), ignoreCase: true);
         }
         finally
         {
-            notepad.Kill();
+            foreach (var app in apps)
+            {
+                app.Kill();
+                app.Dispose();
+            }
+        }
+    }
+
+    [DllImport("user32.dll")]
+    private static extern bool SetForegroundWindow(nint window);
+
+    [DllImport("user32.dll")]
+    private static extern nint GetForegroundWindow();
+
+    private static async Task BringToFrontAsync(Process app)
+    {
+        app.WaitForInputIdle(30_000);
+        var deadline = Environment.TickCount64 + 30_000;
+        while (GetForegroundWindow() != app.MainWindowHandle || app.MainWindowHandle == 0)
+        {
+            Assert.True(Environment.TickCount64 < deadline, "The app did not come to the front.");
+            app.Refresh();
+            SetForegroundWindow(app.MainWindowHandle);
+            await Task.Delay(200);
         }
     }
 
@@ -265,8 +308,8 @@ public class InputAndAudioJobTests
         };
 
         using var bridgeProcess = Process.Start(start)!;
-        var stderr = await bridgeProcess.StandardError.ReadToEndAsync();
-        await bridgeProcess.WaitForExitAsync();
+        var stderr = await bridgeProcess.StandardError.ReadToEndAsync(TestContext.Current.CancellationToken);
+        await bridgeProcess.WaitForExitAsync(TestContext.Current.CancellationToken);
 
         Assert.Equal(1, bridgeProcess.ExitCode);
         Assert.Contains("Meeting audio must be mono 16 kHz PCM16.", stderr);

@@ -362,8 +362,24 @@ public class JobTests
         private static extern bool SetForegroundWindow(nint window);
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern nint FindWindowEx(nint parent, nint after, string className, string title);
+        [DllImport("user32.dll")]
+        private static extern bool GetGUIThreadInfo(uint threadId, ref GuiThreadInfo info);
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern nint SendMessage(nint window, int message, nint capacity, StringBuilder text);
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct GuiThreadInfo
+        {
+            public int Size;
+            public int Flags;
+            public nint Active;
+            public nint Focus;
+            public nint Capture;
+            public nint MenuOwner;
+            public nint MoveSize;
+            public nint Caret;
+            public int CaretLeft, CaretTop, CaretRight, CaretBottom;
+        }
 
         public Process Process { get; }
         private nint window;
@@ -406,9 +422,14 @@ public class JobTests
             }
         }
 
+        /// <summary>
+        /// Done once the edit control has the keyboard focus: under Wine the window can be in front a
+        /// moment before its focus arrives, and keys sent then are lost.
+        /// </summary>
         public Task ActivateAsync() => WaitUntilAsync(() =>
         {
-            if (GetForegroundWindow() == window) return true;
+            var info = new GuiThreadInfo { Size = Marshal.SizeOf<GuiThreadInfo>() };
+            if (GetForegroundWindow() == window && GetGUIThreadInfo(0, ref info) && info.Focus == edit) return true;
             SetForegroundWindow(window);
             return false;
         });

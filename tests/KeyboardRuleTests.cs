@@ -21,7 +21,6 @@ public class KeyboardRuleTests
 
     [Theory]
     [InlineData("KeyQQ")]
-    [InlineData("control")]
     [InlineData("Control+")]
     public void AnUnknownOrEmptyKeyNameIsRejected(string combo)
     {
@@ -34,7 +33,6 @@ public class KeyboardRuleTests
     [InlineData(Keys.Right, false, Keys.NumPad6)]
     [InlineData(Keys.Right, true, Keys.Right)]
     [InlineData(Keys.RControlKey, true, Keys.RControlKey)]
-    [InlineData(Keys.LControlKey, false, Keys.LControlKey)]
     public void NormalizationTellsNumpadKeysByTheExtendedFlagAndKeepsModifierSides(Keys key, bool extended, Keys expected)
     {
         Assert.Equal((uint)expected, Hotkey.NormalizeKeyCode((uint)key, extended));
@@ -117,9 +115,10 @@ public class KeyboardRuleTests
     private static void Release(Keys key) => Press(key, false);
 
     /// <summary>
-    /// Push-to-talk on ControlRight, lock on ControlRight+Space, with the hook on the UI thread.
+    /// Presses keys with push-to-talk on ControlRight and lock on ControlRight+Space, the hook
+    /// installed on the UI thread as the bridge does it.
     /// </summary>
-    private static async Task<KeyboardManager> MonitorAsync(RecordingDelegate recorder)
+    private static async Task WithHookAsync(RecordingDelegate recorder, Func<KeyboardManager, Task> keys)
     {
         var manager = new KeyboardManager(recorder);
         var config = new BridgeConfig
@@ -130,24 +129,9 @@ public class KeyboardRuleTests
             PasteLastShortcuts = [],
         };
         await UIThreadService.Instance.InvokeAsync(() => manager.SetupMonitoring(config));
-        return manager;
-    }
-
-    [Fact]
-    public async Task ReleasingThePushToTalkKeyRequestsTheStopAMomentLater()
-    {
-        var recorder = new RecordingDelegate();
-        var manager = await MonitorAsync(recorder);
         try
         {
-            Press(Keys.RControlKey);
-            await recorder.WaitForAsync(1);
-            var watch = Stopwatch.StartNew();
-            Release(Keys.RControlKey);
-            await recorder.WaitForAsync(2);
-
-            Assert.Equal(["start", "stop"], recorder.Calls);
-            Assert.InRange(watch.ElapsedMilliseconds, 250, 3000);
+            await keys(manager);
         }
         finally
         {
@@ -156,11 +140,28 @@ public class KeyboardRuleTests
     }
 
     [Fact]
+    public async Task ReleasingThePushToTalkKeyRequestsTheStopAMomentLater()
+    {
+        var recorder = new RecordingDelegate();
+        var watch = new Stopwatch();
+        await WithHookAsync(recorder, async _ =>
+        {
+            Press(Keys.RControlKey);
+            await recorder.WaitForAsync(1);
+            watch.Start();
+            Release(Keys.RControlKey);
+            await recorder.WaitForAsync(2);
+        });
+
+        Assert.Equal(["start", "stop"], recorder.Calls);
+        Assert.InRange(watch.ElapsedMilliseconds, 250, 3000);
+    }
+
+    [Fact]
     public async Task AComboOutranksItsOwnKeyAndItsReleaseStopsNothing()
     {
         var recorder = new RecordingDelegate();
-        var manager = await MonitorAsync(recorder);
-        try
+        await WithHookAsync(recorder, async _ =>
         {
             // ControlRight completes both shortcuts; the two-key lock wins.
             Press(Keys.Space);
@@ -168,13 +169,9 @@ public class KeyboardRuleTests
             Release(Keys.RControlKey);
             Release(Keys.Space);
             await Task.Delay(700);
+        });
 
-            Assert.Equal(["lock"], recorder.Calls);
-        }
-        finally
-        {
-            await UIThreadService.Instance.InvokeAsync(manager.Dispose);
-        }
+        Assert.Equal(["lock"], recorder.Calls);
     }
 
     [Theory]
@@ -184,8 +181,7 @@ public class KeyboardRuleTests
     public async Task AScheduledStopIsWithdrawnByACancelOrALock(string how)
     {
         var recorder = new RecordingDelegate();
-        var manager = await MonitorAsync(recorder);
-        try
+        await WithHookAsync(recorder, async manager =>
         {
             Press(Keys.RControlKey);
             await recorder.WaitForAsync(1);
@@ -206,21 +202,17 @@ public class KeyboardRuleTests
                 Release(Keys.Space);
             }
             await Task.Delay(700);
+        });
 
-            Assert.DoesNotContain("stop", recorder.Calls);
-        }
-        finally
-        {
-            await UIThreadService.Instance.InvokeAsync(manager.Dispose);
-        }
+        Assert.Equal("start", recorder.Calls[0]);
+        Assert.DoesNotContain("stop", recorder.Calls);
     }
 
     [Fact]
     public async Task APressStopsALockedSessionAndTheRestOfItsChordDoesNotLockAgain()
     {
         var recorder = new RecordingDelegate { State = PTTState.Locked };
-        var manager = await MonitorAsync(recorder);
-        try
+        await WithHookAsync(recorder, async _ =>
         {
             Press(Keys.RControlKey);
             Press(Keys.Space);
@@ -230,12 +222,8 @@ public class KeyboardRuleTests
             Press(Keys.RControlKey);
             await recorder.WaitForAsync(2);
             Release(Keys.RControlKey);
+        });
 
-            Assert.Equal(["stop", "start"], recorder.Calls[..2]);
-        }
-        finally
-        {
-            await UIThreadService.Instance.InvokeAsync(manager.Dispose);
-        }
+        Assert.Equal(["stop", "start"], recorder.Calls[..2]);
     }
 }

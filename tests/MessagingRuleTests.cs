@@ -13,6 +13,16 @@ using ZenviTro;
 public class MessagingRuleTests
 {
     private const string Delimiter = "<||EOM||>";
+    private static readonly TimeSpan Patience = TimeSpan.FromSeconds(10);
+
+    private static async Task WaitUntilAsync(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow + Patience;
+        while (!condition() && DateTime.UtcNow < deadline)
+        {
+            await Task.Delay(20);
+        }
+    }
 
     /// <summary>
     /// A gate with every sent message, state change and delivery token written down in order.
@@ -162,7 +172,7 @@ public class MessagingRuleTests
         Assert.True(gate.Cancel(record.Send("cancel")));
 
         // The cancel ended the generation the stop waited on, so the stop gives up at once.
-        Assert.False(await stopping.WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.False(await stopping.WaitAsync(Patience));
         Assert.Equal(["start", "cancel"], record.Sent);
         Assert.Equal(PTTState.Inactive, gate.State);
     }
@@ -196,7 +206,7 @@ public class MessagingRuleTests
         var messages = new List<string>();
         while (messages.Count < expectedCount)
         {
-            messages.Add(await received.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10)));
+            messages.Add(await received.Reader.ReadAsync().AsTask().WaitAsync(Patience));
         }
         return messages;
     }
@@ -233,22 +243,18 @@ public class MessagingRuleTests
         await using (var client = await ConnectAsync(pipeName))
         {
             await client.WriteAsync(Encoding.UTF8.GetBytes("one" + Delimiter));
-            first = await generations.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10));
+            first = await generations.Reader.ReadAsync().AsTask().WaitAsync(Patience);
         }
         // Wine refuses a client while the old instance is closing, so the next one waits for it.
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (disconnects == 0 && DateTime.UtcNow < deadline)
-        {
-            await Task.Delay(20);
-        }
+        await WaitUntilAsync(() => disconnects > 0);
         await using var second = await ConnectAsync(pipeName);
         await second.WriteAsync(Encoding.UTF8.GetBytes("two" + Delimiter));
-        var current = await generations.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10));
+        var current = await generations.Reader.ReadAsync().AsTask().WaitAsync(Patience);
 
         Assert.Equal(MessagePublishResult.Disconnected, transport.TryPublish("stale", first));
         Assert.Equal(MessagePublishResult.Success, transport.TryPublish("fresh", current));
         var buffer = new byte[256];
-        var count = await second.ReadAsync(buffer).AsTask().WaitAsync(TimeSpan.FromSeconds(10));
+        var count = await second.ReadAsync(buffer).AsTask().WaitAsync(Patience);
         Assert.Equal("fresh" + Delimiter, Encoding.UTF8.GetString(buffer, 0, count));
 
         await transport.DisposeAsync();
@@ -266,10 +272,10 @@ public class MessagingRuleTests
         var writing = new TaskCompletionSource();
         var release = new TaskCompletionSource();
         await using var writer = new OutboundMessageWriter(
-            async (buffer, _) =>
+            async (buffer, token) =>
             {
                 writing.TrySetResult();
-                await release.Task;
+                await release.Task.WaitAsync(token);
                 lock (written) written.Add(buffer.Span[0]);
             },
             _ => ValueTask.CompletedTask, 64, 8 * 1024 * 1024, _ => { });
@@ -284,11 +290,7 @@ public class MessagingRuleTests
         Assert.Equal(MessagePublishResult.Backpressured, writer.TryEnqueue(Tagged(255)));
 
         release.SetResult();
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (written.Count < accepted + 1 && DateTime.UtcNow < deadline)
-        {
-            await Task.Delay(20);
-        }
+        await WaitUntilAsync(() => written.Count > accepted);
         // Written in the order queued; once drained, the queue takes messages again.
         Assert.Equal(Enumerable.Range(0, accepted + 1).Select(tag => (byte)tag), written);
         Assert.Equal(MessagePublishResult.Success, writer.TryEnqueue(Tagged(0)));
@@ -315,7 +317,7 @@ public class MessagingRuleTests
         writer.Abort();
 
         Assert.Equal(MessagePublishResult.Disconnected, writer.TryEnqueue([3]));
-        await writer.DisposeAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10));
+        await writer.DisposeAsync().AsTask().WaitAsync(Patience);
         Assert.Equal((1, 0), (written, failures));
     }
 
@@ -330,11 +332,7 @@ public class MessagingRuleTests
         writer.TryEnqueue([1]);
         writer.TryEnqueue([2]);
         writer.TryEnqueue([3]);
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (writer.TryEnqueue([4]) != MessagePublishResult.Disconnected && DateTime.UtcNow < deadline)
-        {
-            await Task.Delay(20);
-        }
+        await WaitUntilAsync(() => writer.TryEnqueue([4]) == MessagePublishResult.Disconnected);
 
         await writer.DisposeAsync();
         Assert.IsType<IOException>(Assert.Single(failures));

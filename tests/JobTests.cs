@@ -68,13 +68,17 @@ public class JobTests
     {
         using var notepad = await Notepad.StartAsync();
         await using var bridge = await BridgeClient.StartAsync();
+        // Windows of earlier tests closing while the bridge starts can take the focus back.
+        await notepad.ActivateAsync();
 
         await bridge.SendAsync(new { type = "paste", id = "p1", payload = "hello" });
 
         var ack = await bridge.ReceiveAsync("paste_ack");
         Assert.Equal("p1", ack.GetProperty("id").GetString());
         Assert.True(ack.GetProperty("payload").GetProperty("success").GetBoolean());
-        Assert.Equal("hello", OnStaThread(Clipboard.GetText));
+        // Wine hands the clipboard to the X11 selection in the background, and a read at that
+        // moment can come back empty.
+        await WaitUntilAsync(() => OnStaThread(Clipboard.GetText) == "hello", 5_000);
         await WaitUntilAsync(() => notepad.Text == "hello");
     }
 

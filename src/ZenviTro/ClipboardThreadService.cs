@@ -58,9 +58,15 @@ internal sealed class ClipboardThreadService
     /// from the action. If the thread failed to start, the startup error is thrown here on every
     /// call.
     /// </summary>
-    public async Task InvokeAsync(Action action)
+    public Task InvokeAsync(Action action) => InvokeOnAsync(_ready.Task, action);
+
+    /// <summary>
+    /// Runs the action on the thread that owns the Control once it is ready; UIThreadService's
+    /// thread is built the same way and shares this.
+    /// </summary>
+    internal static async Task InvokeOnAsync(Task<Control> ready, Action action)
     {
-        var owner = await _ready.Task.ConfigureAwait(false);
+        var owner = await ready.ConfigureAwait(false);
         var completion = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
 
         owner.BeginInvoke(new Action(() =>

@@ -97,26 +97,7 @@ public sealed class UIThreadService : IDisposable
     /// Runs the action on the UI thread and completes when it does, passing on any exception from
     /// the action. If the thread failed to start, the startup error is thrown here on every call.
     /// </summary>
-    public async Task InvokeAsync(Action action)
-    {
-        var owner = await _ready.Task.ConfigureAwait(false);
-        var completion = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-
-        owner.BeginInvoke(new Action(() =>
-        {
-            try
-            {
-                action();
-                completion.SetResult();
-            }
-            catch (Exception exception)
-            {
-                completion.SetException(exception);
-            }
-        }));
-
-        await completion.Task.ConfigureAwait(false);
-    }
+    public Task InvokeAsync(Action action) => ClipboardThreadService.InvokeOnAsync(_ready.Task, action);
 
     /// <summary>
     /// Removes the hooks on the UI thread and ends its message loop.

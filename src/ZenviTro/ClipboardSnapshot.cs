@@ -165,7 +165,7 @@ internal sealed class ClipboardSnapshot
     }
 
     /// <summary>null means present but unreadable, so size 0 cannot stand for both.</summary>
-    private static byte[]? Read(uint format)
+    internal static byte[]? Read(uint format)
     {
         var handle = GetClipboardData(format);
         if (handle == nint.Zero)
@@ -287,7 +287,7 @@ internal sealed class ClipboardSnapshot
     private const int OpenAttempts = 20;
     private const int OpenRetryDelayMs = 50;
 
-    private sealed class OpenClipboardScope : IDisposable
+    internal sealed class OpenClipboardScope : IDisposable
     {
         // A NativeWindow has no handle until one is created explicitly.
         private readonly NativeWindow _owner = new();

@@ -1,5 +1,5 @@
-using System.ComponentModel;
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace ZenviTro;
 
@@ -20,11 +20,6 @@ internal sealed class MonacoClipboardSelectionReader : ISelectionTextFallback
     private const int CopyTimeoutMs = 300;
     private const int CopyPollMs = 10;
 
-    // The editor may still hold the clipboard open while writing when the sequence number first
-    // moves.
-    private const int OpenAttempts = 10;
-    private const int OpenRetryDelayMs = 10;
-
     /// <summary>
     /// The editor's text input: the hidden textarea ("inputarea" class) or, in newer builds, the
     /// EditContext element. Chromium reports the element's class attribute as its class name, which
@@ -44,26 +39,8 @@ internal sealed class MonacoClipboardSelectionReader : ISelectionTextFallback
     [DllImport("user32.dll")]
     private static extern uint GetClipboardSequenceNumber();
 
-    [DllImport("user32.dll", SetLastError = true)]
-    private static extern bool OpenClipboard(nint owner);
-
-    [DllImport("user32.dll", SetLastError = true)]
-    private static extern bool CloseClipboard();
-
-    [DllImport("user32.dll", SetLastError = true)]
-    private static extern nint GetClipboardData(uint format);
-
     [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern uint RegisterClipboardFormat(string format);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern nint GlobalLock(nint memory);
-
-    [DllImport("kernel32.dll")]
-    private static extern bool GlobalUnlock(nint memory);
-
-    [DllImport("kernel32.dll")]
-    private static extern nuint GlobalSize(nint memory);
 
     public async Task<string?> TryGetSelectedTextAsync(
         string processName,
@@ -152,33 +129,20 @@ internal sealed class MonacoClipboardSelectionReader : ISelectionTextFallback
     /// </summary>
     private static string? ReadCopiedSelection()
     {
-        for (var attempt = 1; !OpenClipboard(nint.Zero); attempt++)
+        // The editor may still hold the clipboard open while writing when the sequence number first
+        // moves; the scope waits for it.
+        using var clipboard = new ClipboardSnapshot.OpenClipboardScope();
+        var metadata = ReadUnicodeBlock(RegisterClipboardFormat(WebCustomDataFormat));
+        if (metadata != null && metadata.Contains(EmptySelectionMarker, StringComparison.Ordinal))
         {
-            if (attempt == OpenAttempts)
-            {
-                throw new Win32Exception(Marshal.GetLastPInvokeError(), "The clipboard stayed busy");
-            }
-            Thread.Sleep(OpenRetryDelayMs);
+            return null;
         }
 
-        try
-        {
-            var metadata = ReadUnicodeBlock(RegisterClipboardFormat(WebCustomDataFormat));
-            if (metadata != null && metadata.Contains(EmptySelectionMarker, StringComparison.Ordinal))
-            {
-                return null;
-            }
-
-            var text = ReadUnicodeBlock(CF_UNICODETEXT);
-            // The block can be larger than the text, which ends at its first NUL.
-            var end = text?.IndexOf('\0') ?? -1;
-            text = end >= 0 ? text![..end] : text;
-            return string.IsNullOrEmpty(text) ? null : text;
-        }
-        finally
-        {
-            CloseClipboard();
-        }
+        var text = ReadUnicodeBlock(CF_UNICODETEXT);
+        // The block can be larger than the text, which ends at its first NUL.
+        var end = text?.IndexOf('\0') ?? -1;
+        text = end >= 0 ? text![..end] : text;
+        return string.IsNullOrEmpty(text) ? null : text;
     }
 
     /// <summary>
@@ -188,23 +152,7 @@ internal sealed class MonacoClipboardSelectionReader : ISelectionTextFallback
     /// </summary>
     private static string? ReadUnicodeBlock(uint format)
     {
-        var handle = format == 0 ? nint.Zero : GetClipboardData(format);
-        if (handle == nint.Zero)
-        {
-            return null;
-        }
-        var pointer = GlobalLock(handle);
-        if (pointer == nint.Zero)
-        {
-            return null;
-        }
-        try
-        {
-            return Marshal.PtrToStringUni(pointer, (int)(GlobalSize(handle) / 2));
-        }
-        finally
-        {
-            GlobalUnlock(handle);
-        }
+        var data = format == 0 ? null : ClipboardSnapshot.Read(format);
+        return data is null ? null : Encoding.Unicode.GetString(data);
     }
 }

@@ -65,7 +65,7 @@ public sealed class UIThreadService : IDisposable
         {
             // A background thread does not keep the process alive when it exits.
             IsBackground = true,
-            Name = "Aqua UI",
+            Name = "UI",
         };
 
         // Must be set before Start; Windows Forms windows need a single-threaded apartment.

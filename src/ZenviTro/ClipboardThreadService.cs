@@ -19,6 +19,17 @@ internal sealed class ClipboardThreadService
 
     private ClipboardThreadService()
     {
+        StartOwnerThread("Aqua clipboard", _ready, () => { });
+    }
+
+    /// <summary>
+    /// Starts a background STA thread that owns a Control, runs setUp there and then the message
+    /// loop that carries out BeginInvoke calls until the thread is told to exit; ready completes
+    /// with the Control, or with the error that stopped it being created. UIThreadService's thread
+    /// is built the same way and shares this.
+    /// </summary>
+    internal static Thread StartOwnerThread(string name, TaskCompletionSource<Control> ready, Action setUp)
+    {
         var thread = new Thread(() =>
         {
             Control owner;
@@ -31,26 +42,29 @@ internal sealed class ClipboardThreadService
             }
             catch (Exception exception)
             {
-                _ready.SetException(exception);
+                ready.SetException(exception);
                 return;
             }
             using (owner)
             {
-                _ready.SetResult(owner);
+                setUp();
+                ready.SetResult(owner);
                 // Runs the message loop that carries out BeginInvoke calls for the rest of the
-                // process's life.
+                // process's life, or until Application.ExitThread is called on this thread.
                 Application.Run();
             }
         })
         {
             // A background thread does not keep the process alive when it exits.
             IsBackground = true,
-            Name = "Aqua clipboard",
+            Name = name,
         };
 
-        // Must be set before Start; OLE clipboard calls need a single-threaded apartment.
+        // Must be set before Start; OLE clipboard calls and Windows Forms windows need a
+        // single-threaded apartment.
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
+        return thread;
     }
 
     /// <summary>

@@ -36,41 +36,14 @@ public sealed class UIThreadService : IDisposable
     /// </summary>
     private UIThreadService()
     {
-        _thread = new Thread(() =>
+        // The hooks' callbacks are dispatched by the thread's message loop, which runs until
+        // Dispose ends it.
+        _thread = ClipboardThreadService.StartOwnerThread("UI", _ready, () =>
         {
-            Control owner;
-            try
-            {
-                owner = new Control();
-                // Reading Handle creates the window on this thread, so BeginInvoke sends calls
-                // here.
-                _ = owner.Handle;
-            }
-            catch (Exception exception)
-            {
-                _ready.SetException(exception);
-                return;
-            }
-
-            using (owner)
-            {
-                MouseHook = Create("mouse hook", () => new GlobalMouseHook());
-                SpeechMikes = Create("SpeechMike monitor", () => new SpeechMikeMonitor());
-                ForegroundHook = Create("foreground hook", () => new ForegroundWindowHook());
-                _ready.SetResult(owner);
-                // Runs until Dispose ends it; the hooks' callbacks are dispatched from here.
-                Application.Run();
-            }
-        })
-        {
-            // A background thread does not keep the process alive when it exits.
-            IsBackground = true,
-            Name = "UI",
-        };
-
-        // Must be set before Start; Windows Forms windows need a single-threaded apartment.
-        _thread.SetApartmentState(ApartmentState.STA);
-        _thread.Start();
+            MouseHook = Create("mouse hook", () => new GlobalMouseHook());
+            SpeechMikes = Create("SpeechMike monitor", () => new SpeechMikeMonitor());
+            ForegroundHook = Create("foreground hook", () => new ForegroundWindowHook());
+        });
 
         // Waits without throwing; a startup error surfaces from InvokeAsync instead.
         ((IAsyncResult)_ready.Task).AsyncWaitHandle.WaitOne();

@@ -335,16 +335,16 @@ public class AutomationService : IAutomationService, IDisposable
             }
             // Neighbouring character boxes; boxes covering the whole element frame are skipped.
             var before = range.Clone();
-            if (before.MoveEndpointByUnit(TextPatternRangeEndpoint.Start, TextUnit.Character, 1) > 0
+            if (before.MoveEndpointByUnit(TextPatternRangeEndpoint.End, TextUnit.Character, 1) > 0
                 && before.GetBoundingRectangles().FirstOrDefault(IsLineBox) is { Height: > 0 } b)
             {
                 return new Rectangle(b.Left, b.Top, 0, b.Height);
             }
-            // When there is no following character, moving End back by one gives the character
+            // When there is no following character, moving Start back by one gives the character
             // before the caret, and the caret sits at its right edge.
             var at = range.Clone();
             if (at.MoveEndpointByUnit(
-                    TextPatternRangeEndpoint.End, TextUnit.Character, -1) < 0
+                    TextPatternRangeEndpoint.Start, TextUnit.Character, -1) < 0
                 && at.GetBoundingRectangles().LastOrDefault(IsLineBox) is { Height: > 0 } a)
             {
                 return new Rectangle(a.Right, a.Top, 0, a.Height);
@@ -732,13 +732,17 @@ public class AutomationService : IAutomationService, IDisposable
                 return _urlCache.Url ?? string.Empty;
             }
 
-            // Concurrent callers for the same window share one lookup; if it faulted, it is
-            // removed and a new one started.
+            // Concurrent callers for the same window share one lookup and its timeout, on which
+            // they get an empty URL; if it faulted, it is removed and a new one started.
             if (_inFlightUrlLookups.TryGetValue(hwnd, out var existingLookup))
             {
                 try
                 {
-                    return await existingLookup.ConfigureAwait(false);
+                    return await existingLookup.WaitAsync(TimeSpan.FromMilliseconds(_urlLookupTimeoutMs)).ConfigureAwait(false);
+                }
+                catch (TimeoutException)
+                {
+                    return string.Empty;
                 }
                 catch
                 {

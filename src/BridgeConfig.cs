@@ -11,15 +11,15 @@ public class JsonPropertyNameEnumConverter<T> : JsonConverter<T> where T : Enum
 {
     public override T Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
     {
-        // A JSON null or non-string token throws here rather than reaching the lookup; the
-        // null-forgiving operator does not guard it.
+        // A non-string token throws here; a JSON null reaches the lookup as null and matches no
+        // member, so it ends in the unknown-value error.
         var value = reader.GetString()!;
         foreach (var field in typeof(T).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static))
         {
             var attr = field.GetCustomAttribute<JsonPropertyNameAttribute>();
             // Comparison is ordinal and case-sensitive; members without the attribute can never be
             // read, even by their own name.
-            if (attr?.Name == value) return (T)field.GetValue(null)!;
+            if (attr != null && attr.Name == value) return (T)field.GetValue(null)!;
         }
         throw new JsonException($"Unknown value '{value}' for enum '{typeof(T).Name}'");
     }

@@ -41,8 +41,9 @@ class Program
             Console.WriteLine("<||READY||>");
 
             var tcs = new TaskCompletionSource<bool>();
-            // The process stays alive until Ctrl+C; disposal then runs in finally.
-            Console.CancelKeyPress += (s, e) => tcs.SetResult(true);
+            // The process stays alive until Ctrl+C. The first one's termination is cancelled so
+            // that disposal runs in finally; a second one ends the process.
+            Console.CancelKeyPress += (s, e) => e.Cancel = tcs.TrySetResult(true);
             await tcs.Task;
         }
         catch (Exception ex)

@@ -143,8 +143,9 @@ static class WindowsAppRuntime
             // check fails first.
             if (IsSingletonInstalled() && Bootstrap.TryInitialize(MajorMinorVersion, out hresult))
             {
-                // Clears the backoff so a later failure starts a fresh seven-day window.
-                File.Delete(FailedInstallMarker);
+                // Clears the backoff so a later failure starts a fresh seven-day window; the
+                // marker's folder may never have been made.
+                if (File.Exists(FailedInstallMarker)) File.Delete(FailedInstallMarker);
                 return true;
             }
         }

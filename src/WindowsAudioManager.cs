@@ -275,10 +275,11 @@ public class WindowsAudioManager : IAsyncDisposable, IDisposable
             }
 
             // No delay after the last step. The exact endVolume is then set below to absorb
-            // rounding.
+            // rounding. A cancelled delay does not throw: the loop's check then returns false, so
+            // the caller can put the level back.
             if (i < _fadeSteps - 1)
             {
-                await Task.Delay(stepDuration, cancellationToken);
+                await Task.Delay(stepDuration, cancellationToken).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
             }
         }
 

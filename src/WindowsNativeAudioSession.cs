@@ -287,13 +287,17 @@ internal sealed class WindowsNativeAudioSession : IWindowsAudioRecorderDelegate,
             logger.Error("Native audio prestart failed:", e);
             lock (stateLock)
             {
-                // Only this prestart is abandoned. If it was already attached or replaced, the
-                // failure does not touch the newer state.
+                // Only this prestart is abandoned. If it was replaced, the failure does not touch
+                // the newer state.
                 if (ReferenceEquals(prestartRecorder, recorder))
                 {
                     AbandonPrestartLocked(stopGracefully: false);
+                    return;
                 }
             }
+            // Once attached, the recorder serves a capture, whose host gets the failed start as
+            // an audio error, as with a recorder started by Start.
+            AudioRecorderDidEncounterError(recorder, WindowsAudioCaptureError.FromException(e));
         }
     }
 

@@ -4,7 +4,8 @@ using ZenviTro.Audio;
 
 /// <summary>
 /// The rules under the microphone jobs: the recorder's 16 kHz mono chunking (on a capture of the
-/// test's own), device resolution (on a catalog of the test's own) and the stop reply's deadline.
+/// test's own), device resolution (on a catalog of the test's own), the stop reply's deadline and a
+/// prestart that fails once attached.
 /// </summary>
 public class AudioRuleTests
 {
@@ -205,6 +206,32 @@ public class AudioRuleTests
     }
 
     /// <summary>
+    /// A prestart attached to a capture whose start then fails reports the failure as that
+    /// capture's audio error.
+    /// </summary>
+    [Fact]
+    public async Task PrestartThatFailsAfterItWasAttachedReportsAnAudioErrorForItsCapture()
+    {
+        var start = new TaskCompletionSource();
+        var sent = new List<Message>();
+        await using var session = new WindowsNativeAudioSession(
+            () => new PendingRecorder(start.Task),
+            (message, _) => { lock (sent) sent.Add(message); return MessagePublishResult.Success; });
+        session.ConfigurePrestart(true, null);
+        Assert.NotNull(session.BeginPrestart());
+        session.Start(null, "c1");
+
+        start.SetException(new InvalidOperationException("device lost"));
+
+        await Task.Delay(500);
+        lock (sent)
+        {
+            var error = Assert.Single(sent, message => message.Type == MessageType.AudioError);
+            Assert.Equal("c1", error.GetPayload<AudioErrorPayload>()!.CaptureId);
+        }
+    }
+
+    /// <summary>
     /// Delivers 10 ms buffers of interleaved float frames at the capture's own format.
     /// </summary>
     private static void Push(FakeCapture capture, int buffers)
@@ -257,6 +284,18 @@ public class AudioRuleTests
         public void Dispose() => State = WindowsAudioCaptureState.Stopped;
 
         internal void Push(byte[] data) => DataAvailable?.Invoke(this, new(data));
+    }
+
+    /// <summary>
+    /// A recorder whose start ends as the test decides.
+    /// </summary>
+    private sealed class PendingRecorder(Task start) : IWindowsAudioRecorder
+    {
+        public Task StartRecordingAsync(string? deviceId, IWindowsAudioRecorderDelegate audioDelegate, bool isWarmUp = false) => start;
+        public Task StopRecordingAsync() => Task.CompletedTask;
+        public Task CancelRecordingAsync() => Task.CompletedTask;
+        public Task SwitchDeviceAsync(string? deviceId) => Task.CompletedTask;
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     }
 
     private sealed class RecorderLog : IWindowsAudioRecorderDelegate

@@ -1,3 +1,7 @@
+using System.Drawing;
+using System.Reflection;
+using FlaUI.Core;
+using FlaUI.Core.Definitions;
 using MelmeNia.TypingHistory;
 
 /// <summary>
@@ -163,5 +167,61 @@ public class TextRuleTests
 
         Assert.Equal(EditStatus.Discarded, tracker.Result(first).Status);
         Assert.Equal(EditStatus.Unchanged, tracker.Result(second).Status);
+
+        // Typing inside the newer span grows it, though the discarded span also covers the point.
+        tracker.Apply("one thr-ee");
+        Assert.Equal(new EditHunk(0, "hree", "hr-ee"), tracker.Result(second).Hunk);
+    }
+
+    /// <summary>
+    /// A caret range with no box of its own takes the left edge of the character after it, or at
+    /// the end of the text the right edge of the one before it.
+    /// </summary>
+    [Theory]
+    [InlineData(1, 10)]
+    [InlineData(2, 18)]
+    public void CaretWithoutABoxIsPlacedBesideItsNeighbouringCharacter(int caret, int x)
+    {
+        using var automation = new AutomationService();
+        var caretRect = typeof(AutomationService).GetMethod("CaretRect", BindingFlags.NonPublic | BindingFlags.Instance)!;
+
+        var rect = (Rectangle?)caretRect.Invoke(automation, [CharacterRange.Create(2, caret), null]);
+
+        Assert.Equal(new Rectangle(x, 0, 0, 20), rect);
+    }
+
+    /// <summary>
+    /// A text range over characters 10 px apart that, like some providers, gives an empty range no
+    /// box; an endpoint moved past the other one drags it along, as in UI Automation.
+    /// </summary>
+    public class CharacterRange : DispatchProxy
+    {
+        private int length, start, end;
+
+        internal static ITextRange Create(int length, int start, int? end = null)
+        {
+            var range = DispatchProxy.Create<ITextRange, CharacterRange>();
+            var state = (CharacterRange)(object)range;
+            (state.length, state.start, state.end) = (length, start, end ?? start);
+            return range;
+        }
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
+        {
+            "Clone" => Create(length, start, end),
+            "GetText" => new string('x', end - start),
+            "GetBoundingRectangles" => Enumerable.Range(start, end - start).Select(i => new Rectangle(10 * i, 0, 8, 20)).ToArray(),
+            "MoveEndpointByUnit" => Move((TextPatternRangeEndpoint)args![0]!, (int)args[2]!),
+            _ => throw new NotSupportedException(method.Name)
+        };
+
+        private int Move(TextPatternRangeEndpoint endpoint, int count)
+        {
+            var from = endpoint == TextPatternRangeEndpoint.Start ? start : end;
+            var to = Math.Clamp(from + count, 0, length);
+            if (endpoint == TextPatternRangeEndpoint.Start) (start, end) = (to, Math.Max(end, to));
+            else (start, end) = (Math.Min(start, to), to);
+            return to - from;
+        }
     }
 }

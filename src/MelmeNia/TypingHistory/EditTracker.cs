@@ -149,8 +149,9 @@ internal sealed class EditTracker
     private void MoveSpans(Change change, bool isEdit)
     {
         int delta = change.NewEnd - change.OldEnd;
-        // A pure insertion at a span's edge belongs to that span; only the first span touching the
-        // point takes it, so adjacent spans are not both grown.
+        // A pure insertion at a span's edge belongs to that span; only the first live span
+        // touching the point takes it, so adjacent spans are not both grown. Discarded spans
+        // touching it still grow, and do not keep it from a live span.
         bool insertionInsideSpan = isEdit && change.Start == change.OldEnd;
         bool updatedContainingSpan = false;
 
@@ -174,7 +175,7 @@ internal sealed class EditTracker
                 // Example: span at 5 with length 4, edit replacing 6..8 with 5 characters gives
                 // delta 3 and length 7.
                 span.Length = Math.Max(spanEnd, change.OldEnd) + delta - span.Start;
-                updatedContainingSpan = true;
+                updatedContainingSpan |= !span.Discarded;
             }
             else if (change.OldEnd <= spanStart)
             {

@@ -6,7 +6,8 @@ using MelmeNia.TypingHistory;
 
 /// <summary>
 /// The rules the context and post-session jobs apply to field text: the window cut around the
-/// caret or selection, the app-specific placeholder cleanup, and the edit tracker's hunks.
+/// caret or selection, the caret's box, the app-specific placeholder cleanup, and the edit
+/// tracker's hunks.
 /// </summary>
 public class TextRuleTests
 {

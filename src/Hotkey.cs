@@ -303,8 +303,9 @@ public class Hotkey
     /// </summary>
     public static bool IsMouseButton(uint keyCode)
     {
-        // System.Windows.Forms.Keys: MButton = 0x04, XButton1 = 0x05, XButton2 = 0x06
-        return keyCode == 0x04 || keyCode == 0x05 || keyCode == 0x06;
+        return keyCode == (uint)System.Windows.Forms.Keys.MButton
+            || keyCode == (uint)System.Windows.Forms.Keys.XButton1
+            || keyCode == (uint)System.Windows.Forms.Keys.XButton2;
     }
 
     /// <summary>

@@ -134,7 +134,7 @@ public class PasteChangeApplier : IChangeApplier
                         data.SetData(System.Windows.Forms.DataFormats.UnicodeText, true, text);
                         // This extra format asks clipboard history and monitors to ignore the
                         // entry; its empty value is never read.
-                        data.SetData("ExcludeClipboardContentFromMonitorProcessing", false, "");
+                        data.SetData(ClipboardSnapshot.HistoryExclusionFormat, false, "");
                         // Passing true keeps the data on the clipboard after this process exits.
                         System.Windows.Forms.Clipboard.SetDataObject(data, true);
                     }
@@ -213,7 +213,7 @@ public class PasteChangeApplier : IChangeApplier
                     }
                     if (excludeHistory)
                     {
-                        data.SetData("ExcludeClipboardContentFromMonitorProcessing", false, "");
+                        data.SetData(ClipboardSnapshot.HistoryExclusionFormat, false, "");
                     }
                     System.Windows.Forms.Clipboard.SetDataObject(data, true);
                 }

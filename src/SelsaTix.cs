@@ -47,8 +47,8 @@ public class SelsaTix
         {
             FileName = logFile,
             Layout = "${longdate} [${uppercase:${level}}] [${callsite:fileName=true}:${callsite-linenumber}]: ${message}",
-            ArchiveAboveSize = 5 * 1024 * 1024, // 5 MB
-            MaxArchiveFiles = 3,
+            ArchiveAboveSize = MaxFileSizeBytes,
+            MaxArchiveFiles = SelsaTix.MaxArchiveFiles,
         };
 
         var consoleTarget = new ConsoleTarget("console")

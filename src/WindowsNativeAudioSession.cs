@@ -412,15 +412,15 @@ internal sealed class WindowsNativeAudioSession : IWindowsAudioRecorderDelegate,
 
     private static bool IsDefaultDeviceIntent(string deviceId) =>
         string.IsNullOrWhiteSpace(deviceId)
-        || deviceId.StartsWith("AQ_DEFAULT_", StringComparison.Ordinal);
+        || deviceId.StartsWith(WindowsAudioDeviceResolver.DefaultDevicePrefix, StringComparison.Ordinal);
 
     private static string NormalizeDeviceIntent(string deviceId)
     {
         // Strips the default prefix. Example: "AQ_DEFAULT_abc" becomes "abc". Blank input gives
         // null, which never matches.
         if (string.IsNullOrWhiteSpace(deviceId)) return null;
-        return deviceId.StartsWith("AQ_DEFAULT_", StringComparison.Ordinal)
-            ? deviceId["AQ_DEFAULT_".Length..]
+        return deviceId.StartsWith(WindowsAudioDeviceResolver.DefaultDevicePrefix, StringComparison.Ordinal)
+            ? deviceId[WindowsAudioDeviceResolver.DefaultDevicePrefix.Length..]
             : deviceId;
     }
 
@@ -959,8 +959,8 @@ internal sealed class WindowsNativeAudioSession : IWindowsAudioRecorderDelegate,
             MessageType.AudioChunk,
             new AudioChunkPayload(
                 Convert.ToBase64String(data),
-                16000,
-                1,
+                WindowsAudioRecorder.SampleRate,
+                WindowsAudioRecorder.Channels,
                 chunkDurationMs,
                 captureId));
 

@@ -21,8 +21,8 @@ internal sealed class ClipboardSnapshot
     // device rather than a document: a picture pointer, print settings, a picture resource, or a
     // format the owning window draws itself.
     private static readonly HashSet<uint> SkippedStandardFormats =
-        [2, /* CF_BITMAP */ 3, /* CF_METAFILEPICT */ 9, /* CF_PALETTE */ 128, /* CF_OWNERDISPLAY */
-         130, /* CF_DSPBITMAP */ 131, /* CF_DSPMETAFILEPICT */ 142 /* CF_DSPENHMETAFILE */];
+        [CF_BITMAP, CF_METAFILEPICT, CF_PALETTE, CF_OWNERDISPLAY,
+         CF_DSPBITMAP, CF_DSPMETAFILEPICT, CF_DSPENHMETAFILE];
 
     /// <summary>
     /// Matched by registered name, case-insensitively; standard and unnamed formats yield an empty

@@ -163,7 +163,7 @@ public class AutomationService : IAutomationService, IDisposable
                         (string, (int, int)) result;
                         // An empty selection is a caret; its offset is the length of the text
                         // before it, e.g. "abc|def" gives (3, 3).
-                        if (string.IsNullOrEmpty(selectedText) || selectedText.Length == 0)
+                        if (string.IsNullOrEmpty(selectedText))
                         {
                             var caretPosition = textBefore.Length;
                             if (_verbose)
@@ -214,7 +214,7 @@ public class AutomationService : IAutomationService, IDisposable
                         if (caretRange != null)
                         {
                             selectedRange = caretRange;
-                            var maxTextRange = ((ITextPattern)textPattern2).DocumentRange.Clone();
+                            var maxTextRange = textPattern2.DocumentRange.Clone();
                             maxTextRange.MoveEndpointByRange(TextPatternRangeEndpoint.End, caretRange,
                                 TextPatternRangeEndpoint.Start);
                             var text = maxTextRange.GetText(MaxContextChars + 1);

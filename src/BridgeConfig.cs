@@ -14,7 +14,7 @@ public class JsonPropertyNameEnumConverter<T> : JsonConverter<T> where T : Enum
         // A non-string token throws here; a JSON null reaches the lookup as null and matches no
         // member, so it ends in the unknown-value error.
         var value = reader.GetString()!;
-        foreach (var field in typeof(T).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static))
+        foreach (var field in typeof(T).GetFields(BindingFlags.Public | BindingFlags.Static))
         {
             var attr = field.GetCustomAttribute<JsonPropertyNameAttribute>();
             // Comparison is ordinal and case-sensitive; members without the attribute can never be

@@ -854,7 +854,7 @@ public class Coordinator : IKeyboardEventDelegate, IAsyncDisposable
 
         // Stays completed unless the pasted callback starts a landing read.
         // FinishObservedPasteAsync then awaits whichever of the two is set.
-        var landingRead = System.Threading.Tasks.Task.CompletedTask;
+        var landingRead = Task.CompletedTask;
 
         bool success;
         try

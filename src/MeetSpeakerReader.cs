@@ -259,7 +259,7 @@ internal sealed class MeetSpeakerReader : IDisposable {
         while (queue.TryDequeue(out UIA.IUIAutomationElement container) && WithinBudget()) {
             UIA.IUIAutomationElementArray children = container.BuildUpdatedCache(childrenCache).GetCachedChildren();
             if (children is null) continue;
-            int length = (int)children.Length;
+            int length = children.Length;
             // Subtraction avoids overflow. Once more than 1024 children have been seen, discovery
             // gives up with null instead of returning a partial grid.
             if (length > MaxDiscoveryNodes - visited) return null;
@@ -305,7 +305,7 @@ internal sealed class MeetSpeakerReader : IDisposable {
 
         UIA.IUIAutomationElementArray children = document.GetCachedChildren();
         if (children is not null) {
-            int length = (int)children.Length;
+            int length = children.Length;
             for (int index = 0; index < length && budget > 0; index++) {
                 UIA.IUIAutomationElement child = children.GetElement(index);
                 string classes = child.CachedClassName;
@@ -363,7 +363,7 @@ internal sealed class MeetSpeakerReader : IDisposable {
 
             UIA.IUIAutomationElementArray elementArray = node.GetCachedChildren();
             if (elementArray is null) return;
-            int length = (int)elementArray.Length;
+            int length = elementArray.Length;
             for (int index = 0; index < length && budget > 0; index++) Walk(elementArray.GetElement(index), depth + 1, tile, preview);
         }
     }

@@ -73,7 +73,7 @@ internal sealed class WindowsMeetingAudioSession(Action<Message> send) : IAsyncD
                 if (DateTime.UtcNow >= nextScan)
                 {
                     var active = new HashSet<string>();
-                    foreach (var device in devices.EnumerateAudioEndPoints(DataFlow.Render, NAudio.CoreAudioApi.DeviceState.Active))
+                    foreach (var device in devices.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active))
                         using (device)
                         {
                             active.Add(device.ID);
@@ -284,7 +284,7 @@ internal sealed record MeetingInputSnapshot(
     [JsonPropertyName("devices")]
     public object[] Devices => [.. ActiveProcesses.Where(process => !process.ExcludedAsAqua)
         .SelectMany(process => process.Devices).GroupBy(device => device.Id)
-        .Select(group => (object)new { id = group.Key, name = group.First().Name, processCount = group.Count() })];
+        .Select(group => new { id = group.Key, name = group.First().Name, processCount = group.Count() })];
 
     internal object Activity() => new
     {

@@ -12,9 +12,7 @@ public class MessageBroker : IAsyncDisposable, IDisposable {
     
     public async Task Initialize() {
         // Subscribe to receive messages from transport
-        transport.Subscribe(async (messageString, connectionGeneration) => {
-            await HandleMessage(messageString, connectionGeneration);
-        });
+        transport.Subscribe(HandleMessage);
         
         // Start the transport
         await transport.Initialize();
@@ -36,7 +34,7 @@ public class MessageBroker : IAsyncDisposable, IDisposable {
         {
             logger.Error($"Unable to decode message: {TruncateForLog(messageString)}");
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
             logger.Error($"Error processing message: {e.Message}, Message: {TruncateForLog(messageString)}");
         }
@@ -64,7 +62,7 @@ public class MessageBroker : IAsyncDisposable, IDisposable {
         try {
             messageString = System.Text.Json.JsonSerializer.Serialize(message);
         }
-        catch (System.Exception e) {
+        catch (Exception e) {
             throw new BrokerException("Failed to encode message: " + e.Message);
         }
         

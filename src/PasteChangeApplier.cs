@@ -72,7 +72,6 @@ public class PasteChangeApplier : IChangeApplier
 
         // Save clipboard if needed
         ClipboardSnapshot? savedClipboard = null;
-        string textCopy = text;
 
         // won't change clipboard history
         if (AvoidClipboardHistory)
@@ -83,7 +82,7 @@ public class PasteChangeApplier : IChangeApplier
         }
 
         // Copy text to clipboard
-        if (!await CopyToClipboard(textCopy))
+        if (!await CopyToClipboard(text))
         {
             return false;
         }
@@ -652,8 +651,7 @@ public class PasteChangeApplier : IChangeApplier
             return new CommandInfo { Type = PasteCommand.EnterIfApp, Milliseconds = 0, Target = target };
         }
 
-        var command = upperCommand;
-        return command switch
+        return upperCommand switch
         {
             "TAB" => new CommandInfo { Type = PasteCommand.Tab, Milliseconds = 0 },
             "ENTER" => new CommandInfo { Type = PasteCommand.Enter, Milliseconds = 0 },

@@ -44,9 +44,7 @@ public class ContextGatherer : IDisposable
     {
         cancellationToken.ThrowIfCancellationRequested();
         var (app, processName, bundleId, runtimeId) = _automationService.GetActiveAppDetails();
-        var (textInfo, selection, geometry) = _automationService.GetTextInfo(bundleId, app);
-        var (selStart, selEnd) = selection;
-        var text = textInfo;
+        var (text, (selStart, selEnd), geometry) = _automationService.GetTextInfo(bundleId, app);
         var focusDesc = _automationService.GetFocusedElementDescription();
         var canPaste = GetCanPaste();
 

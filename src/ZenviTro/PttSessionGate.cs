@@ -52,13 +52,11 @@ internal sealed class PttSessionGate(Action<PTTState, PTTState> stateChanged)
     internal bool Stop(TimeSpan baseContextFlushTimeout, Action sendMessage, long? expectedGeneration = null)
     {
         SessionSnapshot snapshot;
-        PTTState currentState;
 
         lock (_orderedTransitionLock)
         {
             snapshot = CaptureSnapshot();
-            currentState = snapshot.State;
-            if (currentState is not (PTTState.Active or PTTState.Locked)
+            if (snapshot.State is not (PTTState.Active or PTTState.Locked)
                 || expectedGeneration.HasValue && expectedGeneration.Value != snapshot.Generation)
             {
                 return false;

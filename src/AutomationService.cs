@@ -214,15 +214,15 @@ public class AutomationService : IAutomationService, IDisposable
                         if (caretRange != null)
                         {
                             selectedRange = caretRange;
-                            var maxTextRange = textPattern2.DocumentRange.Clone();
-                            maxTextRange.MoveEndpointByRange(TextPatternRangeEndpoint.End, caretRange,
+                            var textBeforeRange = textPattern2.DocumentRange.Clone();
+                            textBeforeRange.MoveEndpointByRange(TextPatternRangeEndpoint.End, caretRange,
                                 TextPatternRangeEndpoint.Start);
-                            var text = maxTextRange.GetText(MaxContextChars + 1);
+                            var textBefore = textBeforeRange.GetText(MaxContextChars + 1);
                             // Beyond the cap the measured text length is no longer the true
                             // offset, so the code drops to the no-caret path below.
-                            if (text.Length <= MaxContextChars)
+                            if (textBefore.Length <= MaxContextChars)
                             {
-                                var windowedResult = ClampContentAroundCaret(content, text.Length);
+                                var windowedResult = ClampContentAroundCaret(content, textBefore.Length);
                                 return ProcessAppSpecificText(windowedResult, bundleId, appName);
                             }
                         }

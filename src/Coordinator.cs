@@ -104,10 +104,10 @@ public class Coordinator : IKeyboardEventDelegate, IAsyncDisposable
         // An environment override lets several bridges, or a test harness, use separate pipes. A
         // null or empty value falls back to the default name.
         var pipeName = Environment.GetEnvironmentVariable("AQUA_BRIDGE_PIPE_NAME");
-        var connection = new NamedPipeTransport(
+        var transport = new NamedPipeTransport(
             string.IsNullOrEmpty(pipeName) ? "aqua-bridge-pipe" : pipeName
         );
-        messageBroker = new MessageBroker(connection);
+        messageBroker = new MessageBroker(transport);
         meetingAudio = new WindowsMeetingAudioSession(messageBroker.SendMessage);
         activeSpeakers = new WindowsActiveSpeakerMonitor(messageBroker.TrySendMessage);
         meetingMicrophones = new WindowsMeetingMicrophones(messageBroker.SendMessage);

@@ -297,13 +297,13 @@ internal sealed class MeetSpeakerReader : IDisposable {
             UIA.TreeScope.TreeScope_Children, meetOriginCondition) is not null;
     }
 
-    private ActiveSpeakerParticipant[] ReadTiles(UIA.IUIAutomationElement document, CancellationToken token) {
+    private ActiveSpeakerParticipant[] ReadTiles(UIA.IUIAutomationElement grid, CancellationToken token) {
         List<Tile> tiles = [];
         string selfName = null;
 
         int budget = MaxNodes;
 
-        UIA.IUIAutomationElementArray children = document.GetCachedChildren();
+        UIA.IUIAutomationElementArray children = grid.GetCachedChildren();
         if (children is not null) {
             int length = children.Length;
             for (int index = 0; index < length && budget > 0; index++) {

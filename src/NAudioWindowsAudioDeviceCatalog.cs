@@ -172,23 +172,23 @@ internal sealed class NAudioWindowsAudioDeviceCatalog : IWindowsAudioDeviceCatal
 
         try
         {
-            string? capturedDeviceId;
-            IWindowsAudioCapture? capturedEndpoint;
+            string? parkedDeviceId;
+            IWindowsAudioCapture? parkedCapture;
             // Snapshot under the lock so slow metadata reads happen without holding it.
             lock (WarmCaptureLock)
             {
-                capturedDeviceId = warmCaptureDeviceId;
-                capturedEndpoint = warmCapture;
+                parkedDeviceId = warmCaptureDeviceId;
+                parkedCapture = warmCapture;
             }
-            if (capturedDeviceId is null || capturedEndpoint is null)
+            if (parkedDeviceId is null || parkedCapture is null)
             {
                 return;
             }
 
-            EndpointCache.TryGetValue(capturedDeviceId, out var endpoint);
+            EndpointCache.TryGetValue(parkedDeviceId, out var endpoint);
             if (retryMetadata && (endpoint is null || !endpoint.HasCompleteMetadata))
             {
-                endpoint = TryReadEndpoint(capturedDeviceId, refresh: true);
+                endpoint = TryReadEndpoint(parkedDeviceId, refresh: true);
             }
             if (endpoint?.RequiresIdleRelease != true)
             {
@@ -199,14 +199,14 @@ internal sealed class NAudioWindowsAudioDeviceCatalog : IWindowsAudioDeviceCatal
             {
                 // Another thread may have taken or replaced the parked capture meanwhile; dispose
                 // only the one snapshotted, and outside the lock.
-                if (!ReferenceEquals(warmCapture, capturedEndpoint))
+                if (!ReferenceEquals(warmCapture, parkedCapture))
                 {
                     return;
                 }
                 warmCapture = null;
                 warmCaptureDeviceId = null;
             }
-            capturedEndpoint.Dispose();
+            parkedCapture.Dispose();
         }
         catch (Exception error)
         {

@@ -152,7 +152,7 @@ internal sealed class EditTracker
         // A pure insertion at a span's edge belongs to that span; only the first live span
         // touching the point takes it, so adjacent spans are not both grown. Discarded spans
         // touching it still grow, and do not keep it from a live span.
-        bool insertionInsideSpan = isEdit && change.Start == change.OldEnd;
+        bool isPureInsertion = isEdit && change.Start == change.OldEnd;
         bool updatedContainingSpan = false;
 
         foreach (Span span in spans)
@@ -160,7 +160,7 @@ internal sealed class EditTracker
             int spanStart = span.Start;
             int spanEnd = span.Start + span.Length;
 
-            bool overlaps = insertionInsideSpan
+            bool overlaps = isPureInsertion
                 ? !updatedContainingSpan && spanStart <= change.Start && change.Start <= spanEnd
                 : spanStart < change.OldEnd && change.Start < spanEnd;
 

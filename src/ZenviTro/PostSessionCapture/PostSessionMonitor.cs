@@ -155,14 +155,14 @@ public sealed class PostSessionMonitor(IPostSessionHost host, Action<PostSession
         if (!_watching || userEvent is not { } action) return;
         // The event time is taken on the calling thread so Record gets the key time and not the
         // dequeue time.
-        var pasted = _host.NowMs;
+        var pressed = _host.NowMs;
         _host.Post(() =>
         {
             var current = watch;
             if (current == null || current.Outcome != null || !current.HasPaste) return;
             // Enter is recorded before the send check starts, so it shows up in the edit history
             // whatever the check decides.
-            current.Record(action, pasted);
+            current.Record(action, pressed);
             if (action == PostSessionEvent.Enter)
             {
                 Enter(current);
@@ -176,12 +176,12 @@ public sealed class PostSessionMonitor(IPostSessionHost host, Action<PostSession
     public void Click()
     {
         if (!_watching) return;
-        var pasted = _host.NowMs;
+        var clicked = _host.NowMs;
         _host.Post(() =>
         {
             var current = watch;
             if (current == null || current.Outcome != null || !current.HasPaste) return;
-            current.Record(PostSessionEvent.Click, pasted);
+            current.Record(PostSessionEvent.Click, clicked);
             ScheduleSnapshot(current);
         });
     }
@@ -264,7 +264,7 @@ public sealed class PostSessionMonitor(IPostSessionHost host, Action<PostSession
         Read(current, read =>
         {
             current.SnapshotReading = false;
-            var folded = current.SnapshotAgain;
+            var readAgain = current.SnapshotAgain;
             current.SnapshotAgain = false;
             // A read that returns after the watch ended, or while a send check owns reads, is
             // dropped so it cannot end the watch a second time.
@@ -277,7 +277,7 @@ public sealed class PostSessionMonitor(IPostSessionHost host, Action<PostSession
             Absorb(same, current);
             // One deferred request is served only after this result is folded, so reads never
             // overlap.
-            if (folded && current.CanRead) Snapshot(current);
+            if (readAgain && current.CanRead) Snapshot(current);
         });
     }
 

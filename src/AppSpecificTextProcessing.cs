@@ -64,10 +64,10 @@ public static class AppSpecificTextProcessing
         {
             "Add icon Add cover Add comment New page", // EN exact title placeholder
             "Write, press ‘space’ for AI, ‘/’ for commands…", // EN empty content placeholder
-            "Heading 1", "Heading 2", "Heading 3", "Toggle", "To-do", "List", // EN block placeholders EN
+            "Heading 1", "Heading 2", "Heading 3", "Toggle", "To-do", "List", // EN block placeholders
             "Agregar un ícono Agregar portada Agregar comentario Nueva página", // ES exact title placeholder
             "Escribe, presiona 'Espacio' para la IA o '/' para los comandos...", // ES empty content placeholder
-            "Encabezado 1", "Encabezado 2", "Encabezado 3", "Desplegable", "Lista", "Tarea", // ES block placeholders ES
+            "Encabezado 1", "Encabezado 2", "Encabezado 3", "Desplegable", "Lista", "Tarea", // ES block placeholders
 
             // Japanese
             "アイコンを追加カバー画像を追加コメントを追加新規ページ", // JP exact title placeholder

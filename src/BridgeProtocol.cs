@@ -43,10 +43,6 @@ public enum PTTState
 [JsonConverter(typeof(JsonPropertyNameEnumConverter<MessageType>))]
 public enum MessageType
 {
-    /// <summary>
-    /// Request and reply pairs sit near each other, e.g. get_system_audio_recording_permission
-    /// answered by system_audio_recording_permission.
-    /// </summary>
     [JsonPropertyName("start_meeting_system_audio_capture")]
     StartMeetingSystemAudioCapture,
 
@@ -309,10 +305,6 @@ public enum NativeAudioStopStatus
 [JsonConverter(typeof(JsonPropertyNameEnumConverter<PostSessionEvent>))]
 public enum PostSessionEvent
 {
-    /// <summary>
-    /// Single-line members keep the same rule: the quoted name, not the member, is what is
-    /// serialized.
-    /// </summary>
     [JsonPropertyName("paste")] Paste,
     [JsonPropertyName("insert")] Insert,
     [JsonPropertyName("delete")] Delete,

@@ -12,7 +12,7 @@ public class Context
     [JsonPropertyName("activeApplicationBundleId")]
     public string? ActiveApplicationBundleId { get; set; }
 
-    // Per-window instance identity (comma-separated int32 runtime ID from UIA). Optional.
+    // App identity: "aumid:<AppUserModelID>" for packaged apps, else "process:<name>". Optional.
     [JsonPropertyName("activeApplicationRuntimeId")]
     public string? ActiveApplicationRuntimeId { get; set; }
 
@@ -40,12 +40,12 @@ public class Context
     [JsonPropertyName("deepContext")]
     public string? DeepContext { get; set; }
 
-    // The focused element's human-readable description (Windows: UIA LocalizedControlType)
+    // The focused element's human-readable description (Windows: UIA control type, class and name)
     [JsonPropertyName("focusedElementDescription")]
     public string? FocusedElementDescription { get; set; }
 
-    // Caret bounding rectangle in screen coordinates (x, y, width, height). Null when the
-    // focused control doesn't expose a caret (e.g. sandboxed apps, many apps without a11y).
+    // Focused element's bounding rectangle in screen coordinates (x, y, width, height). Null when
+    // it cannot be read or has no area.
     [JsonPropertyName("focusedElementFrame")]
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public ScreenRect? FocusedElementFrame { get; set; }

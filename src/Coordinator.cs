@@ -140,13 +140,13 @@ public class Coordinator : IKeyboardEventDelegate, IAsyncDisposable
     {
         keyboardManager.Delegate = this;
 
-        // Any ordinary key closes an open post-session field.
+        // Each ordinary key is recorded by an open post-session watch; Enter starts its send check.
         keyboardManager.UserKeyDown += (key, alt) =>
         {
             if (postSession.IsWatching) postSession.KeyDown(PostSessionKeys.EventOf(key, alt));
         };
 
-        // Any click clears the post-session field.
+        // Each click is recorded by an open post-session watch.
         var mouseHook = UIThreadService.Instance.MouseHook;
         if (mouseHook is not null)
             mouseHook.ButtonDown += (_, _) => postSession.Click();
@@ -167,8 +167,8 @@ public class Coordinator : IKeyboardEventDelegate, IAsyncDisposable
 
     /// <summary>
     /// The handlers are registered before the broker starts, so that no early message arrives
-    /// without a handler. A failure here is logged and not rethrown, which leaves
-    /// isBrokerInitialized false, and StartPTT then refuses to run.
+    /// without a handler. A failure here is logged and not rethrown; one before the broker has
+    /// started leaves isBrokerInitialized false, and StartPTT then refuses to run.
     /// </summary>
     public async Task Initialize()
     {
@@ -585,8 +585,8 @@ public class Coordinator : IKeyboardEventDelegate, IAsyncDisposable
                 connectionGeneration);
         }
 
-        // The result is still computed without a request id, so that timeouts and errors are
-        // logged, but there is nobody to answer.
+        // The result is still computed without a request id, so that errors are logged, but
+        // there is nobody to answer.
         if (requestId == null) return;
         var message = Message.Create(
             MessageType.AudioRecordingStopped,

@@ -49,14 +49,14 @@ public class PasteChangeApplier : IChangeApplier
     /// </summary>
     /// <param name="text">Text to paste</param>
     /// <param name="context">Current context of pasting</param>
-    /// <param name="images">Optional image list to bo pasted</param>
+    /// <param name="images">Optional image list to be pasted</param>
     /// <param name="onPaste">Callback to run immediately after converted content is pasted</param>
     public async Task<bool> Insert(string text, Context context, PenImage[]? images = null,
         Func<Task>? beforePaste = null, Action? onPaste = null)
     {
         // Tag markers are kept only for editors that treat them as typing syntax; everywhere else
-        // any "<|x|>" text is stripped before command detection runs, so stripped commands never
-        // execute.
+        // "@name<|TAB|>" and "<|WAIT|>" markers are stripped before command detection runs, so
+        // stripped commands never execute.
         if (!IsVSCodeLikeApp(context.ActiveApplicationBundleId, context.ActiveApplication) &&
             ContainsTaggingSyntax(text))
         {
@@ -361,7 +361,7 @@ public class PasteChangeApplier : IChangeApplier
         var segments = ParseCommandSegments(text);
         // Images go right after the last segment that is not a wait or an Enter variant, so
         // trailing submit keys follow the images. With no such segment the index is 0 and images
-        // come first; if every segment qualifies, they come after the end.
+        // come first; if the last segment qualifies, they come after the end.
         var imageIndex = segments.FindLastIndex(segment => segment.Command?.Type is not
                 (PasteCommand.Wait or PasteCommand.Enter or PasteCommand.EnterCmd or
                 PasteCommand.EnterCtrl or PasteCommand.EnterShift or PasteCommand.EnterIfApp)) + 1;
@@ -445,7 +445,7 @@ public class PasteChangeApplier : IChangeApplier
 
                 if (!string.IsNullOrEmpty(segment.Text))
                 {
-                    // vscode fails when you paste content to fast
+                    // vscode fails when you paste content too fast
                     if (!await CopyToClipboard(segment.Text))
                     {
                         SelsaTix.Shared.Error($"PasteChangeApplier: Failed to copy segment {i + 1} to clipboard");
@@ -872,7 +872,7 @@ public class PasteChangeApplier : IChangeApplier
 
     private bool ContainsTaggingSyntax(string text)
     {
-        // This is broader than command detection: any "<|...|>" without a pipe inside counts.
+        // This is broader than the command parser: any "<|...|>" without a pipe inside counts.
         return Regex.IsMatch(text, @"<\|[^|]+\|>");
     }
 

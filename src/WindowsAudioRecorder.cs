@@ -637,9 +637,9 @@ internal sealed class WindowsAudioRecorder : IWindowsAudioRecorder, IAsyncDispos
             if (expectedCapture.State == WindowsAudioCaptureState.Capturing ||
                 firstDataTask.IsCompletedSuccessfully)
             {
-                // Re-read the source after become-ready so a same-window
-                // source exit (e.g. RecordingStopped raised on the capture
-                // thread independently of data) is never missed.
+                // The stop signal is checked again once the capture is ready, so a
+                // RecordingStopped raised on the capture thread apart from any data
+                // is never missed.
                 if (stoppedTask.IsCompleted)
                 {
                     throw await stoppedTask ??
@@ -1147,8 +1147,8 @@ internal sealed class WindowsAudioRecorder : IWindowsAudioRecorder, IAsyncDispos
 
     /// <summary>
     /// Starts a new recorder intent and cancels any older one. Once the
-    /// current run has been terminally stopped/canceled, only deterministic
-    /// cleanup calls can reuse the recorder instance.
+    /// current run has been stopped or cancelled, only a caller that passes
+    /// allowAfterTerminal (a new start) gets an intent; others get null.
     /// </summary>
     private RecorderIntent? BeginRunIntent(
         bool? shouldCapture,
@@ -1213,8 +1213,8 @@ internal sealed class WindowsAudioRecorder : IWindowsAudioRecorder, IAsyncDispos
 
     private void ThrowIfIntentSuperseded(RecorderIntent intent)
     {
-        // Passing the wait token preserves OperationCanceledException while
-        // making the race explicit in review and avoiding raw flag checks.
+        // The exception carries the intent's token, as the cancelled waits on it
+        // do.
         if (!IsIntentCurrent(intent))
         {
             throw new OperationCanceledException(intent.Token);

@@ -12,9 +12,8 @@ public record PenClipboardPayload(
 );
 
 /// <summary>
-/// Carries a single "active" flag. Unlike the other payloads it has no default, so the sender must
-/// supply a value; a missing "active" field is read as false by System.Text.Json rather than
-/// rejected.
+/// Carries a single "active" flag with no default; a missing "active" field is read as false by
+/// System.Text.Json rather than rejected.
 /// </summary>
 public record PenKeysPayload([property: JsonPropertyName("active")] bool Active);
 

@@ -1213,8 +1213,7 @@ internal sealed class WindowsAudioRecorder : IWindowsAudioRecorder, IAsyncDispos
 
     private void ThrowIfIntentSuperseded(RecorderIntent intent)
     {
-        // The exception carries the intent's token, as the cancelled waits on it
-        // do.
+        // The exception carries the intent's token, like a cancelled wait on it.
         if (!IsIntentCurrent(intent))
         {
             throw new OperationCanceledException(intent.Token);
